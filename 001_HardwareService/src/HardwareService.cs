@@ -420,11 +420,11 @@ namespace HardwareService
 			switch (switchEvent.SwitchNumber)
 			{
 				case 1:
-					if (Settings.Switch1) {}
+					if (Settings.Switch1 != null) {}
 					break;
 
 				case 2:
-					if (Settings.Switch2) {}
+					if (Settings.Switch2 != null) {}
 					break;
 
 				default:
@@ -470,7 +470,7 @@ namespace HardwareService
 			Utility.ButtonSettings buttonSettings = null;
 			switch (buttonEvent.Button)
 			{
-				case Utility.HardwareButtonType.HomeButton:
+				case Utility.HardwareButtonType.HardwareButtonType_HomeButton:
 					// Each read of Settings builds a fresh copy of _Settings.
 					if (!Settings.HomeButton.Enabled) {
 						return StatusCodes.OK;
@@ -478,7 +478,7 @@ namespace HardwareService
 					buttonSettings = Settings.HomeButton;
 					break;
 
-				case Utility.HardwareButtonType.PowerButton:
+				case Utility.HardwareButtonType.HardwareButtonType_PowerButton:
 					if (!Settings.PowerButton.Enabled) {
 						return StatusCodes.OK;
 					}
@@ -602,11 +602,11 @@ namespace HardwareService
 					break;
 
 				case 134:
-					SendHardwareButtonEvent(new Utility.HardwareButtonEvent(Utility.HardwareButtonType.HomeButton));
+					SendHardwareButtonEvent(new Utility.HardwareButtonEvent(Utility.HardwareButtonType.HardwareButtonType_HomeButton));
 					break;
 
 				case 135:
-					SendHardwareButtonEvent(new Utility.HardwareButtonEvent(Utility.HardwareButtonType.PowerButton));
+					SendHardwareButtonEvent(new Utility.HardwareButtonEvent(Utility.HardwareButtonType.HardwareButtonType_PowerButton));
 					break;
 
 				case 136:
