@@ -53,7 +53,7 @@ namespace Utility
 	[DataContract]
 	public class HardwareServiceSettings
 	{
-		private static readonly string _ConfigPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HardwareServiceSettings.xml");
+		private static readonly string _ConfigPath = Path.Combine(Path.GetDirectoryName(typeof(HardwareServiceSettings).Assembly.Location), "HardwareServiceSettings.xml");
 
 		public HardwareServiceSettings()
 		{

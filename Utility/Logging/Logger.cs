@@ -9,7 +9,7 @@ namespace Utility.Logging
 	public static class Logger
 	{
 		private static readonly object _Sync = new object();
-		private static readonly string _LogPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HardwareService.log");
+		private static readonly string _LogPath = Path.Combine(Path.GetDirectoryName(typeof(Logger).Assembly.Location), "HardwareService.log");
 
 		public static void Info(string message)
 		{
