@@ -82,8 +82,12 @@ namespace HardwareService.UtilityApp
             return IntPtr.Zero;
         }
 
+        [DllImport("Powrprof.dll", EntryPoint = "PowerUnregisterSuspendResumeNotification", SetLastError = true)]
+        private static extern uint PowerUnregisterSuspendResumeNotification(IntPtr registrationHandle);
+
         public static void UnregisterForConnectedStandby(IntPtr registrationhandle)
         {
+            PowerUnregisterSuspendResumeNotification(registrationhandle);
         }
 
         /// <summary>
