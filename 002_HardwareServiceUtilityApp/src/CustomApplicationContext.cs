@@ -116,6 +116,14 @@ namespace HardwareService.UtilityApp
             _NotifyIcon.MouseUp += notifyIcon_MouseUp;
 
             _NotifyIcon.ContextMenuStrip.Items.Add( ToolStripMenuItemFactory( Properties.Resources.HwSv_SettingsMenu, showSettingssItem_Click ) );
+            _NotifyIcon.ContextMenuStrip.Items.Add( ToolStripMenuItemFactory( "Simulate jack plugged", simulateJackPlugged_Click ) );
+            _NotifyIcon.ContextMenuStrip.Items.Add( ToolStripMenuItemFactory( "Simulate jack unplugged", simulateJackUnplugged_Click ) );
+            _NotifyIcon.ContextMenuStrip.Items.Add( ToolStripMenuItemFactory( "Simulate high temperature", simulateHighTemperature_Click ) );
+            _NotifyIcon.ContextMenuStrip.Items.Add( ToolStripMenuItemFactory( "Simulate critical temperature", simulateCriticalTemperature_Click ) );
+            _NotifyIcon.ContextMenuStrip.Items.Add( ToolStripMenuItemFactory( "Simulate home button", simulateHomeButton_Click ) );
+            _NotifyIcon.ContextMenuStrip.Items.Add( ToolStripMenuItemFactory( "Simulate power button", simulatePowerButton_Click ) );
+            _NotifyIcon.ContextMenuStrip.Items.Add( ToolStripMenuItemFactory( "Simulate switch 1", simulateSwitch1_Click ) );
+            _NotifyIcon.ContextMenuStrip.Items.Add( ToolStripMenuItemFactory( "Simulate switch 2", simulateSwitch2_Click ) );
 
             
         }
