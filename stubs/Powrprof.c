@@ -12,18 +12,22 @@ typedef struct {
 } DEVICE_NOTIFY_SUBSCRIBE_PARAMETERS;
 
 static DEVICE_NOTIFY_SUBSCRIBE_PARAMETERS registered;
+static intptr_t registrations = 0;
 
+/* Each registration replaces the one before and gets a handle of its own. */
 uint32_t PowerRegisterSuspendResumeNotification(uint32_t flags, DEVICE_NOTIFY_SUBSCRIBE_PARAMETERS *recipient, void **handle)
 {
 	registered = *recipient;
-	*handle = &registered;
+	*handle = (void *)++registrations;
 	return 0;
 }
 
 uint32_t PowerUnregisterSuspendResumeNotification(void *handle)
 {
-	registered.Callback = NULL;
-	registered.Context = NULL;
+	if ((intptr_t)handle == registrations) {
+		registered.Callback = NULL;
+		registered.Context = NULL;
+	}
 	return 0;
 }
 

@@ -32,20 +32,14 @@ namespace HardwareService
 	}
 
 	/// <summary>
-	/// The device layer that the service owns.
+	/// The device layer that the service owns; it answers the readings the service offers.
 	/// </summary>
-	public interface IHardwareDevice
+	public interface IHardwareDevice : IHardwareIfx
 	{
 		uint Initialize(HardwareService hwService);
 		uint Deinitialize();
 		void Pause();
 		void Resume();
-		int DeviceTemperature { get; }
-		int DeviceHighTemperatureThreshold { get; }
-		int DeviceCriticalTemperatureThreshold { get; }
-		int DeviceShutdownTemperatureThreshold { get; }
-		bool IsAudioJackActive { get; }
-		uint ToggleAudioOutput(bool useOnboardSpeakers);
 		SwitchMode SwitchMode { set; }
 	}
 
