@@ -109,6 +109,7 @@ namespace Tests
                 settings.PowerButton.AppSpecificAction = true;
                 settings.HomeButton.Enabled = false;
                 settings.HomeButton.AppSpecificAction = true;
+                Assert.False(service.Settings.PowerButton.AppSpecificAction);
                 service.Settings = settings;
                 EventRecorder client = new EventRecorder();
                 EventRecorder device = new EventRecorder(new HardwareDevice());
