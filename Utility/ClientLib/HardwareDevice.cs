@@ -101,9 +101,10 @@ namespace ClientLib
 		}
 
 		/// <summary>
-		/// Raises the service's events in order, off the thread that delivered them: some WCF
-		/// runtimes run a callback on the loop that reads the channel, so a handler's call back to
-		/// the service would wait there for a reply that the loop cannot read.
+		/// Raises the service's events in order on the subscriber's synchronization context, off the
+		/// thread that delivered them: some WCF runtimes run a callback on the loop that reads the
+		/// channel, so a handler's call back to the service would wait there for a reply that the
+		/// loop cannot read.
 		/// </summary>
 		private void Raise(Action raise)
 		{
