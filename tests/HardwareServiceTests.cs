@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.ServiceModel;
 using System.ServiceProcess;
 using System.Threading;
@@ -58,6 +59,11 @@ namespace Tests
                 Assert.Equal(-1, stopped.GetDeviceShutdownTemperatureThreshold());
                 Assert.False(stopped.IsAudioJackActive());
                 Assert.Equal(StatusCodes.Error_NotInitialized, stopped.ToggleAudioOutput(true));
+
+                // A service left with no servers rebuilds them on start, and starts them.
+                typeof(HardwareService.HardwareService).GetMethod("DeinitializeServers", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, null);
+                typeof(ServiceBase).GetMethod("OnStart", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, new object[] { null });
+                Assert.Equal(52, new EventRecorder().Service.GetDeviceTemperature());
             }
         }
 
@@ -127,6 +133,12 @@ namespace Tests
                 File.WriteAllText(TestService.BoardFile, "jack=1");
                 Assert.Equal("none", client.Next(2500));
                 client.Service.SendCustomCommand((int)HardwareCommands.HARDWAREEVENT_POWER_RESUME);
+                Assert.Equal("jack True", client.Next());
+
+                // With no device, a temperature command sends nothing.
+                typeof(HardwareService.HardwareService).GetMethod("DeinitializeDevice", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, null);
+                client.Service.SendCustomCommand((int)HardwareCommands.HARDWAREEVENT_SIM_TEMP_WARN);
+                client.Service.SendCustomCommand((int)HardwareCommands.HARDWAREEVENT_SIM_JACK_PLUGGED);
                 Assert.Equal("jack True", client.Next());
             }
         }

@@ -255,14 +255,14 @@ namespace HardwareService
 
 			try
 			{
-				foreach (IHardwareServiceServer server in _Servers)
-				{
-					server.Start();
-				}
-
 				if (_Servers.Count == 0)
 				{
 					InitializeServers();
+				}
+
+				foreach (IHardwareServiceServer server in _Servers)
+				{
+					server.Start();
 				}
 
 				// This is reached only if every server started; an exception leaves the service
@@ -590,15 +590,24 @@ namespace HardwareService
 					break;
 
 				case 131:
-					SendTemperatureAlert(_Device.DeviceHighTemperatureThreshold);
+					if (_Device != null)
+					{
+						SendTemperatureAlert(_Device.DeviceHighTemperatureThreshold);
+					}
 					break;
 
 				case 132:
-					SendTemperatureAlert(_Device.DeviceCriticalTemperatureThreshold);
+					if (_Device != null)
+					{
+						SendTemperatureAlert(_Device.DeviceCriticalTemperatureThreshold);
+					}
 					break;
 
 				case 133:
-					SendTemperatureAlert(_Device.DeviceShutdownTemperatureThreshold);
+					if (_Device != null)
+					{
+						SendTemperatureAlert(_Device.DeviceShutdownTemperatureThreshold);
+					}
 					break;
 
 				case 134:
