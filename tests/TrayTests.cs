@@ -150,6 +150,15 @@ namespace Tests
             Assert.Equal(new[] { "VIRTKEY_GIBBON_SW1 down", "VIRTKEY_GIBBON_SW1 up", "VK_TAB down", "VK_TAB up" }, InjectedKeys(4));
             Click("Simulate switch 2");
             Assert.Equal(new[] { "VIRTKEY_GIBBON_SW2 down", "VIRTKEY_GIBBON_SW2 up", "none" }, InjectedKeys(3));
+
+            // A switch with no settings entry, and a switch while the service gives no settings, send only their switch key.
+            MethodInfo onSwitch = typeof(CustomApplicationContext).GetMethod("_Device_OnSwitchEvent", BindingFlags.Instance | BindingFlags.NonPublic);
+            onSwitch.Invoke(_Tray, new object[] { 3u, false });
+            Assert.Equal(new[] { "VIRTKEY_GIBBON_SW2 up" }, InjectedKeys(1));
+            _Service.Stop();
+            WaitFor(() => _Icon.BalloonTipTitle == "Hardware Service Error");
+            onSwitch.Invoke(_Tray, new object[] { 1u, false });
+            Assert.Equal(new[] { "VIRTKEY_GIBBON_SW1 up" }, InjectedKeys(1));
         }
 
         [Fact]

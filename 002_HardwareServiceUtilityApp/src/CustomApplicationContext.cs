@@ -220,18 +220,18 @@ namespace HardwareService.UtilityApp
                     HardwareServiceSettings settings = _Device.GetServiceSettings();
                     SwitchSettings switchSettings = null;
 
-                    // Only switches 1 and 2 have settings entries.
+                    // Only switches 1 and 2 have settings entries, and only when the service gave settings.
                     switch (switchNum)
                     {
-                        case 1: switchSettings = settings.Switch1;
+                        case 1: switchSettings = settings?.Switch1;
                             break;
-                        case 2: switchSettings = settings.Switch2;
+                        case 2: switchSettings = settings?.Switch2;
                             break;
                         default:
                             break;
                     }
 
-                    if (null != _InputWrapper && switchSettings.SendInput)
+                    if (null != _InputWrapper && null != switchSettings && switchSettings.SendInput)
                     {
                         _InputWrapper.SendKey((int)switchSettings.SendInputValue);
                     }

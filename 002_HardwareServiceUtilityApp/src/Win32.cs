@@ -70,6 +70,7 @@ namespace HardwareService.UtilityApp
             _CallbackRecipient.Context = IntPtr.Zero;
             IntPtr tmpRecpPtr = Marshal.AllocHGlobal(Marshal.SizeOf(_CallbackRecipient));
             Marshal.StructureToPtr(_CallbackRecipient, tmpRecpPtr, false);
+            Marshal.FreeHGlobal(tmpRecpPtr);
             // A nonzero result means registration failed.
             if (PowerRegisterSuspendResumeNotification(DEVICE_NOTIFY_CALLBACK, ref _CallbackRecipient, ref registrationhandle) != 0)
                 Console.WriteLine("Error registering for power notifications: " + Marshal.GetLastWin32Error());
