@@ -581,22 +581,22 @@ namespace HardwareService
 			Logger.Info("HardwareService::DoCustomCommand(): entered with command " + command + ".");
 			switch (command)
 			{
-				case 129:
+				case (int)HardwareCommands.HARDWAREEVENT_SIM_JACK_PLUGGED:
 					SendJackChangeEvent(true);
 					break;
 
-				case 130:
+				case (int)HardwareCommands.HARDWAREEVENT_SIM_JACK_UNPLUGGED:
 					SendJackChangeEvent(false);
 					break;
 
-				case 131:
+				case (int)HardwareCommands.HARDWAREEVENT_SIM_TEMP_WARN:
 					if (_Device != null)
 					{
 						SendTemperatureAlert(_Device.DeviceHighTemperatureThreshold);
 					}
 					break;
 
-				case 132:
+				case (int)HardwareCommands.HARDWAREEVENT_SIM_TEMP_CRIT:
 					if (_Device != null)
 					{
 						SendTemperatureAlert(_Device.DeviceCriticalTemperatureThreshold);
@@ -610,15 +610,15 @@ namespace HardwareService
 					}
 					break;
 
-				case 134:
+				case (int)HardwareCommands.HARDWAREEVENT_SIM_HOME_DOWN:
 					SendHardwareButtonEvent(new Utility.HardwareButtonEvent(Utility.HardwareButtonType.HardwareButtonType_HomeButton));
 					break;
 
-				case 135:
+				case (int)HardwareCommands.HARDWAREEVENT_SIM_POWER_DOWN:
 					SendHardwareButtonEvent(new Utility.HardwareButtonEvent(Utility.HardwareButtonType.HardwareButtonType_PowerButton));
 					break;
 
-				case 136:
+				case (int)HardwareCommands.HARDWAREEVENT_SIM_SWITCH_SW1:
 					SendSwitchEvent(new Utility.SwitchEvent(1, true));
 					// The press is sent, then the release after 50 ms, giving clients a short
 					// switch actuation.
@@ -626,20 +626,20 @@ namespace HardwareService
 					SendSwitchEvent(new Utility.SwitchEvent(1, false));
 					break;
 
-				case 137:
+				case (int)HardwareCommands.HARDWAREEVENT_SIM_SWITCH_SW2:
 					SendSwitchEvent(new Utility.SwitchEvent(2, true));
 					System.Threading.Thread.Sleep(50);
 					SendSwitchEvent(new Utility.SwitchEvent(2, false));
 					break;
 
-				case 138:
+				case (int)HardwareCommands.HARDWAREEVENT_POWER_SUSPEND:
 					if (_Device != null)
 					{
 						_Device.Pause();
 					}
 					break;
 
-				case 139:
+				case (int)HardwareCommands.HARDWAREEVENT_POWER_RESUME:
 					if (_Device != null)
 					{
 						_Device.Resume();
