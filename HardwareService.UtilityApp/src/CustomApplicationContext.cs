@@ -115,7 +115,7 @@ namespace HardwareService.UtilityApp
             _NotifyIcon.DoubleClick += notifyIcon_DoubleClick;
             _NotifyIcon.MouseUp += notifyIcon_MouseUp;
 
-            _NotifyIcon.ContextMenuStrip.Items.Add( ToolStripMenuItemFactory( Properties.Resources.HwSv_SettingsMenu, showSettingssItem_Click ) );
+            _NotifyIcon.ContextMenuStrip.Items.Add( ToolStripMenuItemFactory( Properties.Resources.HwSv_SettingsMenu, showSettingsItem_Click ) );
             _NotifyIcon.ContextMenuStrip.Items.Add( ToolStripMenuItemFactory( "Simulate jack plugged", simulateJackPlugged_Click ) );
             _NotifyIcon.ContextMenuStrip.Items.Add( ToolStripMenuItemFactory( "Simulate jack unplugged", simulateJackUnplugged_Click ) );
             _NotifyIcon.ContextMenuStrip.Items.Add( ToolStripMenuItemFactory( "Simulate high temperature", simulateHighTemperature_Click ) );
@@ -352,7 +352,7 @@ namespace HardwareService.UtilityApp
             }
         }
 
-        private void showSettingssItem_Click( object sender, EventArgs e )
+        private void showSettingsItem_Click( object sender, EventArgs e )
         {
             InvokeSettingsApp();
         }

@@ -56,7 +56,7 @@ namespace HardwareService.UtilityApp
         /// and controlled by Microsoft Connected Standby
         /// </summary>
         [DllImport("Powrprof.dll", EntryPoint = "PowerRegisterSuspendResumeNotification", SetLastError = true)]
-        private static extern uint PowerRegisterSuspendResumeNotification(uint flags, ref DEVICE_NOTIFY_SUBSCRIBE_PARAMETERS receipient, ref IntPtr registrationHandle);
+        private static extern uint PowerRegisterSuspendResumeNotification(uint flags, ref DEVICE_NOTIFY_SUBSCRIBE_PARAMETERS recipient, ref IntPtr registrationHandle);
 
         /// <summary>
         /// Returns the registration handle, or IntPtr.Zero when registration fails.
