@@ -211,6 +211,8 @@ namespace Tests
             }
             Assert.Equal(new[] { "jack True", "jack False", "temperature 45 Warning", "temperature 60 Critical", "button 2", "button 1", "switch 1 True", "switch 1 False", "switch 2 True", "switch 2 False" },
                 Enumerable.Range(0, 10).Select(i => _Client.Next()));
+            // The tray handles them too, before the next test's tray records keys.
+            Assert.Equal(new[] { "VIRTKEY_GIBBON_SW1 down", "VIRTKEY_GIBBON_SW1 up", "VIRTKEY_GIBBON_SW2 down", "VIRTKEY_GIBBON_SW2 up" }, InjectedKeys(4));
         }
     }
 
